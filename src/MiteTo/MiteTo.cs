@@ -8,14 +8,9 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.Threading;
-using Obrotro.PZ.PowerShellManager;
 using Obrotro.VirtApp.Studio.PowerShellManager;
 using Obrotro.VirtApp.Vda.Common;
 using Obrotro.VirtApp.Vda.Service;
-using Obrotro.Xaxd.Cdf.VdaPackaged;
-using Obrotro.XenApp.Xaxd.Cdf.Common;
-using Obrotro.XenApp.Xaxd.Cdf.Common.Core;
-using Obrotro.XenApp.Xaxd.Cdf.Common.Core.XDLogging;
 
 
 namespace Obrotro.Service
@@ -40,6 +35,7 @@ namespace Obrotro.Service
         private Thread userPipeThread;
         private IContainer components;
         private readonly DiscoveryManager discoveryManager = new DiscoveryManager();
+        private static readonly bool IsWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
 
         #endregion
 
@@ -216,14 +212,14 @@ namespace Obrotro.Service
                             new CommonAdminFunctions(ref brokerAgentRunspace);
 
                         // Setup the pipe access permissions.
-                        PipeSecurity brokerAgentPipeSecurity = new PipeSecurity();
+                        PipeSecurity brokerAgentPipeSecurity = IsWindows ? new PipeSecurity() : null;
 
                         // Allow Current User
-                        brokerAgentPipeSecurity.AddAccessRule(new PipeAccessRule(
+                        brokerAgentPipeSecurity?.AddAccessRule(new PipeAccessRule(
                             WindowsIdentity.GetCurrent().User, PipeAccessRights.ReadWrite, AccessControlType.Allow));
 
                         // Allow the Broker Agent Service logon account.
-                        brokerAgentPipeSecurity.AddAccessRule(new PipeAccessRule(
+                        brokerAgentPipeSecurity?.AddAccessRule(new PipeAccessRule(
                              "NT Service\\BrokerAgent", 
                              PipeAccessRights.ReadWrite,
                              AccessControlType.Allow));
@@ -232,7 +228,7 @@ namespace Obrotro.Service
                             "galretiaAppVSeviceBrokerAgentPipe",
                             PipeDirection.InOut,
                             1,
-                            PipeTransmissionMode.Message,
+                            IsWindows ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte,
                             PipeOptions.WriteThrough,
                             1024,
                             1024,
@@ -442,21 +438,21 @@ namespace Obrotro.Service
                         CommonAdminFunctions commonAdminFunctions = new CommonAdminFunctions(ref userRunspace);
 
                         // Setup the pipe access permissions.
-                        PipeSecurity userPipeSecurity = new PipeSecurity();
+                        PipeSecurity userPipeSecurity = IsWindows ? new PipeSecurity() : null;
 
                         // Allow Current User
-                        userPipeSecurity.AddAccessRule(new PipeAccessRule(
+                        userPipeSecurity?.AddAccessRule(new PipeAccessRule(
                             WindowsIdentity.GetCurrent().User, PipeAccessRights.ReadWrite, AccessControlType.Allow));
 
                         // Allow Authenticated User
-                        userPipeSecurity.AddAccessRule(new PipeAccessRule(
+                        userPipeSecurity?.AddAccessRule(new PipeAccessRule(
                             new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
 
                         userPipeServer = new NamedPipeServerStream(
                             "galretiaAppVSeviceUserPipe",
                             PipeDirection.InOut,
                             1,
-                            PipeTransmissionMode.Message,
+                            IsWindows ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte,
                             PipeOptions.WriteThrough,
                             1024,
                             1024,

@@ -22,6 +22,34 @@ namespace Obrotro.Service.PackageDiscovery
 
         public abstract StartDiscoveryResult StartDiscovery();
 
+        /// <summary>
+        /// Counts the described package and queues it for reporting, split into parts when it is larger than a report may be.
+        /// </summary>
+        protected void EnqueueDiscoveredPackage(DiscoveredPackage discoveredPackage)
+        {
+            TotalDiscoveredPackageCount++;
+            if (discoveredPackage.CompressedDataSize > MaxProgressResultSize)
+            {
+                Logger.LogMessage(string.Format(
+                    CultureInfo.InvariantCulture,
+                    "{0} is larger than the maximum reportable size and is being split into smaller sub-packages",
+                    discoveredPackage.Name));
+                DiscoveredPackage oversizeDiscoveredPackage = discoveredPackage;
+                DiscoveredPackage remainingOversizeDiscoveredPackage = oversizeDiscoveredPackage.SplitOversizePackage(MaxProgressResultSize);
+                OversizeDiscoveredPackages.Enqueue(oversizeDiscoveredPackage);
+                while (remainingOversizeDiscoveredPackage != null)
+                {
+                    oversizeDiscoveredPackage = remainingOversizeDiscoveredPackage;
+                    remainingOversizeDiscoveredPackage = oversizeDiscoveredPackage.SplitOversizePackage(MaxProgressResultSize);
+                    OversizeDiscoveredPackages.Enqueue(oversizeDiscoveredPackage);
+                }
+            }
+            else
+            {
+                DiscoveredPackages.Enqueue(discoveredPackage);
+            }
+        }
+
         public virtual void ReportDiscoveryProgress(DiscoveryProgressResult discoveryProgressResult)
         {
             if (Status == DiscoveryStatus.NotStarted)

@@ -5,7 +5,6 @@ using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using System.Security;
 using System.Threading.Tasks;
-using Obrotro.VirtApp.Productivity.MiteTo;
 using Obrotro.VirtApp.Studio.PowerShellManager;
 using System.Security.Cryptography;
 using System.Text;
@@ -33,6 +32,7 @@ namespace Obrotro.Service.PackageDiscovery
         private string publishingServerPowerShellHost;
         private PSCredential pSCredential;
         private StartDiscoveryResult startDiscoveryResult;
+        private CommonAdminFunctions commonAdminFunctions;
         public class CredentialManager
         {
             public string Username { get; set; }
@@ -178,27 +178,7 @@ namespace Obrotro.Service.PackageDiscovery
                                 }
                             }
 
-                            TotalDiscoveredPackageCount++;
-                            if (discoveredPackage.CompressedDataSize > MaxProgressResultSize)
-                            {
-                                Logger.LogMessage(string.Format(
-                                    System.Globalization.CultureInfo.InvariantCulture,
-                                    "{0} is larger than the maximum reportable size and is being split into smaller sub-packages",
-                                    discoveredPackage.Name));
-                                DiscoveredPackage oversizeDiscoveredPackage = discoveredPackage;
-                                DiscoveredPackage remainingOversizeDiscoveredPackage = oversizeDiscoveredPackage.SplitOversizePackage(MaxProgressResultSize);
-                                OversizeDiscoveredPackages.Enqueue(oversizeDiscoveredPackage);
-                                while (remainingOversizeDiscoveredPackage != null)
-                                {
-                                    oversizeDiscoveredPackage = remainingOversizeDiscoveredPackage;
-                                    remainingOversizeDiscoveredPackage = oversizeDiscoveredPackage.SplitOversizePackage(MaxProgressResultSize);
-                                    OversizeDiscoveredPackages.Enqueue(oversizeDiscoveredPackage);
-                                }
-                            }
-                            else
-                            {
-                                DiscoveredPackages.Enqueue(discoveredPackage);
-                            }
+                            EnqueueDiscoveredPackage(discoveredPackage);
                         }
                         catch (Exception ex)
                         {

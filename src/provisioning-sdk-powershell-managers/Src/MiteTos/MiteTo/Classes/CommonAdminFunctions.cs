@@ -9,22 +9,16 @@ using System.Text;
 
 using System.ServiceProcess;
 using Obrotro.Service;
-using Obrotro.AppV.Common;
 using System.Collections;
 using Obrotro.Service.PackageDiscovery;
 using Obrotro.VirtApp.Vda.Common;
-using Obrotro.Service.VdaPowerShellService;
 using System.IO;
-using Obrotro.VirtApp.Studio.Service;
 using System.Globalization;
 using Obrotro.VirtApp.Studio.PowerShellManager;
 using System.Net;
-using Obrotro.VirtApp.Vda.Common.PackagedApplications;
-using Obrotro.AppV.Common.Logging;
 using System.Linq;
 using System.Security.Principal;
 using Microsoft.Win32;
-using Obrotro.VirtApp.Vda.Common.Events;
 
 namespace Obrotro.VirtApp.Studio.PowerShellManager
 {
@@ -746,7 +740,7 @@ New-PSSession -ComputerName $computerName", credential == null ? string.Empty : 
             UpdateIsolationGroups();
         }
 
-        public void UpdateIsolationGroups(Guid groupId, IsolationGroupContents isolationGroupContents)
+        public void UpdateIsolationGroups(Guid groupId, IsolationGroupContents isolationGroupContents = IsolationGroupContents.ConnectionGroupContents)
         {
             var isolationGroup = IsolationGroupHelper.IsolationGroupsFromRegistry.FirstOrDefault(ig => Guid.Parse(ig.GroupId) == groupId);
 
@@ -764,7 +758,7 @@ New-PSSession -ComputerName $computerName", credential == null ? string.Empty : 
             UpdateIsolationGroup(isolationGroup);
         }
 
-        private void UpdateIsolationGroups()
+        public void UpdateIsolationGroups()
         {
             // Start by removing any Isolation Groups which are no longer required on the Client
             IsolationGroupHelper.RemoveRedundantIsolationGroupsOnVda();
