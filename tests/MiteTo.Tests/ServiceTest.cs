@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
 using System.IO.Pipes;
 using System.Management.Automation.Runspaces;
 using Obrotro.VirtApp.Vda.Common;
@@ -67,6 +70,34 @@ namespace Obrotro.Service.Tests
             Runspace runspace = RunspaceFactory.CreateRunspace();
             runspace.Open();
             return VirtApp.Studio.PowerShellManager.CommonFunctions.RunScript(ref runspace, script);
+        }
+
+        /// <summary>
+        /// Writes a small App-V package (a zip holding AppxManifest.xml) with an icon for each application, and gives its start details.
+        /// </summary>
+        protected string MakeAppVPackage(string folder, string name, Guid packageId, Guid versionId, params string[] appIds)
+        {
+            string path = Path.Combine(Directory.CreateDirectory(folder).FullName, name + ".appv");
+            string applications = string.Concat(appIds.Select(id => "<Application Id=\"" + id + "\"><appv:VisualElements><appv:Name>" + id + "</appv:Name><appv:Icon>Icons/" + id + ".ico</appv:Icon></appv:VisualElements></Application>"));
+            WriteZip(path, appIds.ToDictionary(id => "Icons/" + id + ".ico", id => Encoding.UTF8.GetBytes("icon of " + id)), "AppxManifest.xml",
+                "<?xml version=\"1.0\" encoding=\"utf-8\"?><Package xmlns=\"http://schemas.microsoft.com/appx/2010/manifest\" xmlns:appv=\"http://schemas.microsoft.com/appv/2010/manifest\">"
+                + "<Identity Name=\"Reserved\" Publisher=\"CN=Reserved\" Version=\"1.2.3.4\" appv:PackageId=\"" + packageId + "\" appv:VersionId=\"" + versionId + "\" />"
+                + "<Properties><DisplayName>" + name + "</DisplayName><Description>The " + name + " package</Description></Properties><Applications>" + applications + "</Applications></Package>");
+            return packageId + ";" + versionId + ";" + name + ";" + path;
+        }
+
+        protected static void WriteZip(string path, System.Collections.Generic.IDictionary<string, byte[]> files, string textName, string text)
+        {
+            using (var archive = ZipFile.Open(path, ZipArchiveMode.Create))
+            {
+                foreach (var file in files.Concat(new[] { new System.Collections.Generic.KeyValuePair<string, byte[]>(textName, Encoding.UTF8.GetBytes(text)) }))
+                {
+                    using (var stream = archive.CreateEntry(file.Key).Open())
+                    {
+                        stream.Write(file.Value, 0, file.Value.Length);
+                    }
+                }
+            }
         }
 
         public virtual void Dispose()
