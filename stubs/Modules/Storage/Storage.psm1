@@ -1,0 +1,63 @@
+# Stand-in for Windows' Storage module, for disk images: a disk image here is a zip file with the
+# .vhd or .vhdx name, and mounting extracts it to a folder that stands for its volume. The mounts
+# are kept in $env:MITETO_STUB_STATE/Storage (by default a folder in the temp folder).
+
+function Get-StorageFolder {
+    $root = if ($env:MITETO_STUB_STATE) { $env:MITETO_STUB_STATE } else { Join-Path ([IO.Path]::GetTempPath()) 'miteto-stubs' }
+    (New-Item -ItemType Directory -Force -Path (Join-Path $root 'Storage')).FullName
+}
+
+function Read-Mounts {
+    $file = Join-Path (Get-StorageFolder) 'DiskImages.json'
+    if (Test-Path -LiteralPath $file) { @(Get-Content -Raw -LiteralPath $file | ConvertFrom-Json) } else { @() }
+}
+
+function Write-Mounts($Mounts) {
+    ConvertTo-Json -InputObject @($Mounts) | Set-Content -LiteralPath (Join-Path (Get-StorageFolder) 'DiskImages.json')
+}
+
+function Resolve-Image([string] $ImagePath) {
+    if (-not [IO.File]::Exists($ImagePath)) { Write-Error "The disk image '$ImagePath' was not found: the system cannot find the file specified."; return }
+    [IO.Path]::GetFullPath($ImagePath)
+}
+
+function Get-DiskImage {
+    param([Parameter(Mandatory)][string] $ImagePath)
+    $image = Resolve-Image $ImagePath
+    if (-not $image) { return }
+    $mount = @(Read-Mounts) | Where-Object ImagePath -eq $image
+    [pscustomobject]@{ ImagePath = $image; Attached = [bool]$mount; VolumePath = $mount.VolumePath }
+}
+
+function Mount-DiskImage {
+    param([Parameter(Mandatory)][string] $ImagePath, [string] $Access, [switch] $NoDriveLetter, [switch] $PassThru)
+    $image = Resolve-Image $ImagePath
+    if (-not $image) { return }
+    $mounts = @(Read-Mounts)
+    if ($mounts | Where-Object ImagePath -eq $image) { Write-Error "The disk image '$image' is already mounted."; return }
+    $volume = Join-Path (Get-StorageFolder) ('Volumes/' + [guid]::NewGuid())
+    Add-Type -AssemblyName System.IO.Compression.FileSystem
+    [IO.Compression.ZipFile]::ExtractToDirectory($image, $volume)
+    Write-Mounts ($mounts + [pscustomobject]@{ ImagePath = $image; VolumePath = $volume + '/' })
+    if ($PassThru) { Get-DiskImage -ImagePath $image }
+}
+
+function Dismount-DiskImage {
+    param([Parameter(Mandatory)][string] $ImagePath)
+    $image = Resolve-Image $ImagePath
+    if (-not $image) { return }
+    $mounts = @(Read-Mounts)
+    $mount = $mounts | Where-Object ImagePath -eq $image
+    if (-not $mount) { Write-Error "The disk image '$image' is not mounted."; return }
+    Remove-Item -LiteralPath $mount.VolumePath -Recurse -Force
+    Write-Mounts @($mounts | Where-Object ImagePath -ne $image)
+}
+
+function Get-Volume {
+    param([Parameter(Mandatory, ValueFromPipeline)] $DiskImage)
+    process {
+        if ($DiskImage.Attached) { [pscustomobject]@{ Path = $DiskImage.VolumePath; DriveLetter = $null } }
+    }
+}
+
+Export-ModuleMember -Function Get-DiskImage, Mount-DiskImage, Dismount-DiskImage, Get-Volume
