@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Obrotro.VirtApp.Studio.PowerShellManager;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
@@ -18,6 +19,12 @@ namespace Obrotro.Service.PackageDiscovery
         {
             DiscoveredPackageInfo = discoveredPackageInfo;
             PackageManifest = new AppVPackageManifest(discoveredPackageInfo.FullName, "AppxManifest.xml");
+            var manifest = XDocument.Parse(PackageManifest.ToString()).Descendants().ToList();
+            var identity = manifest.First(e => e.Name.LocalName == "Identity").Attributes().ToDictionary(a => a.Name.LocalName, a => a.Value);
+            Description = manifest.FirstOrDefault(e => e.Name.LocalName == "Description")?.Value;
+            PackageGuid = Guid.Parse(identity["PackageId"]);
+            VersionGuid = Guid.Parse(identity["VersionId"]);
+            Version = identity["Version"];
             var applications = ((AppVPackageManifest) PackageManifest).GetApplications();
             if (applications == null)
             {

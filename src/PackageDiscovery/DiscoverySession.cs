@@ -92,7 +92,7 @@ namespace Obrotro.Service.PackageDiscovery
                         return;
                     }
 
-                    if (discoveryProgressResult.Packages.Any())
+                    if (discoveryProgressResult.Packages.Any() || !OversizeDiscoveredPackages.Any())
                     {
                         if (!OversizeDiscoveredPackages.Any())
                         {
