@@ -2,20 +2,6 @@
 # .vhd or .vhdx name, and mounting extracts it to a folder that stands for its volume. The mounts
 # are kept in $env:MITETO_STUB_STATE/Storage (by default a folder in the temp folder).
 
-function Get-StorageFolder {
-    $root = if ($env:MITETO_STUB_STATE) { $env:MITETO_STUB_STATE } else { Join-Path ([IO.Path]::GetTempPath()) 'miteto-stubs' }
-    (New-Item -ItemType Directory -Force -Path (Join-Path $root 'Storage')).FullName
-}
-
-function Read-Mounts {
-    $file = Join-Path (Get-StorageFolder) 'DiskImages.json'
-    if (Test-Path -LiteralPath $file) { @(Get-Content -Raw -LiteralPath $file | ConvertFrom-Json) } else { @() }
-}
-
-function Write-Mounts($Mounts) {
-    ConvertTo-Json -InputObject @($Mounts) | Set-Content -LiteralPath (Join-Path (Get-StorageFolder) 'DiskImages.json')
-}
-
 function Resolve-Image([string] $ImagePath) {
     if (-not [IO.File]::Exists($ImagePath)) { Write-Error "The disk image '$ImagePath' was not found: the system cannot find the file specified."; return }
     [IO.Path]::GetFullPath($ImagePath)
@@ -25,7 +11,7 @@ function Get-DiskImage {
     param([Parameter(Mandatory)][string] $ImagePath)
     $image = Resolve-Image $ImagePath
     if (-not $image) { return }
-    $mount = @(Read-Mounts) | Where-Object ImagePath -eq $image
+    $mount = @(Read-StubState 'Storage' 'DiskImages') | Where-Object ImagePath -eq $image
     [pscustomobject]@{ ImagePath = $image; Attached = [bool]$mount; VolumePath = $mount.VolumePath }
 }
 
@@ -33,12 +19,12 @@ function Mount-DiskImage {
     param([Parameter(Mandatory)][string] $ImagePath, [string] $Access, [switch] $NoDriveLetter, [switch] $PassThru)
     $image = Resolve-Image $ImagePath
     if (-not $image) { return }
-    $mounts = @(Read-Mounts)
+    $mounts = @(Read-StubState 'Storage' 'DiskImages')
     if ($mounts | Where-Object ImagePath -eq $image) { Write-Error "The disk image '$image' is already mounted."; return }
-    $volume = Join-Path (Get-StorageFolder) ('Volumes/' + [guid]::NewGuid())
+    $volume = Join-Path (Get-StubStateFolder 'Storage') ('Volumes/' + [guid]::NewGuid())
     Add-Type -AssemblyName System.IO.Compression.FileSystem
     [IO.Compression.ZipFile]::ExtractToDirectory($image, $volume)
-    Write-Mounts ($mounts + [pscustomobject]@{ ImagePath = $image; VolumePath = $volume + '/' })
+    Write-StubState 'Storage' 'DiskImages' ($mounts + [pscustomobject]@{ ImagePath = $image; VolumePath = $volume + '/' })
     if ($PassThru) { Get-DiskImage -ImagePath $image }
 }
 
@@ -46,11 +32,11 @@ function Dismount-DiskImage {
     param([Parameter(Mandatory)][string] $ImagePath)
     $image = Resolve-Image $ImagePath
     if (-not $image) { return }
-    $mounts = @(Read-Mounts)
+    $mounts = @(Read-StubState 'Storage' 'DiskImages')
     $mount = $mounts | Where-Object ImagePath -eq $image
     if (-not $mount) { Write-Error "The disk image '$image' is not mounted."; return }
     Remove-Item -LiteralPath $mount.VolumePath -Recurse -Force
-    Write-Mounts @($mounts | Where-Object ImagePath -ne $image)
+    Write-StubState 'Storage' 'DiskImages' @($mounts | Where-Object ImagePath -ne $image)
 }
 
 function Get-Volume {

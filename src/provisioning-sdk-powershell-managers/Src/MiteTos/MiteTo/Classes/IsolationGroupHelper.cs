@@ -82,11 +82,19 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
         /// </summary>
         public void RemoveRedundantIsolationGroupsOnVda()
         {
-            var wanted = IsolationGroupsFromRegistry.Select(g => Guid.Parse(g.GroupId)).ToList();
-            foreach (var group in IsolationGroupsOnMachine.Where(g => !wanted.Contains(Guid.Parse(g.GroupId))).ToList())
+            Logger.LogEntry(nameof(RemoveRedundantIsolationGroupsOnVda));
+            try
             {
-                Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Removing isolation group {0}, which policy no longer holds", group.GroupId), nameof(RemoveRedundantIsolationGroupsOnVda));
-                RemoveFromMachine(group);
+                var wanted = IsolationGroupsFromRegistry.Select(g => Guid.Parse(g.GroupId)).ToList();
+                foreach (var group in IsolationGroupsOnMachine.Where(g => !wanted.Contains(Guid.Parse(g.GroupId))).ToList())
+                {
+                    Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Removing isolation group {0}, which policy no longer holds", group.GroupId), nameof(RemoveRedundantIsolationGroupsOnVda));
+                    RemoveFromMachine(group);
+                }
+            }
+            finally
+            {
+                Logger.LogExit(nameof(RemoveRedundantIsolationGroupsOnVda));
             }
         }
 
@@ -95,42 +103,50 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
         /// </summary>
         public void SyncIsolationGroup(IsolationGroup isolationGroup)
         {
-            var onMachine = IsolationGroupsOnMachine.FirstOrDefault(g => Guid.Parse(g.GroupId) == Guid.Parse(isolationGroup.GroupId));
-            if (onMachine != null)
-            {
-                if (PackageKeys(onMachine).SetEquals(PackageKeys(isolationGroup)))
-                {
-                    return;
-                }
-
-                RemoveFromMachine(onMachine);
-            }
-
-            string definition = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xml");
+            Logger.LogEntry(nameof(SyncIsolationGroup));
             try
             {
-                File.WriteAllText(
-                    definition,
-                    string.Format(
-                        CultureInfo.InvariantCulture,
-                        "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<appv:AppConnectionGroup xmlns:appv=\"http://schemas.microsoft.com/appv/2010/virtualapplicationconnectiongroup\" AppConnectionGroupId=\"{0}\" VersionId=\"{1}\" Priority=\"0\" DisplayName=\"{2}\">\n<appv:Packages>\n{3}</appv:Packages>\n</appv:AppConnectionGroup>\n",
-                        isolationGroup.GroupId,
-                        Guid.NewGuid(),
-                        SecurityElement.Escape(isolationGroup.Name),
-                        string.Concat(isolationGroup.AppVPackages.Select(p => string.Format(CultureInfo.InvariantCulture, "<appv:Package PackageId=\"{0}\" VersionId=\"{1}\" />\n", p.PackageGuid, p.VersionGuid)))));
-                Run(string.Format(CultureInfo.InvariantCulture, "Add-AppvClientConnectionGroup -Path '{0}' | Enable-AppvClientConnectionGroup -Global", CodeGeneration.EscapeSingleQuotedStringContent(definition)));
+                var onMachine = IsolationGroupsOnMachine.FirstOrDefault(g => Guid.Parse(g.GroupId) == Guid.Parse(isolationGroup.GroupId));
+                if (onMachine != null)
+                {
+                    if (PackageKeys(onMachine).SetEquals(PackageKeys(isolationGroup)))
+                    {
+                        return;
+                    }
+
+                    RemoveFromMachine(onMachine);
+                }
+
+                string definition = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xml");
+                try
+                {
+                    File.WriteAllText(
+                        definition,
+                        string.Format(
+                            CultureInfo.InvariantCulture,
+                            "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<appv:AppConnectionGroup xmlns:appv=\"http://schemas.microsoft.com/appv/2010/virtualapplicationconnectiongroup\" AppConnectionGroupId=\"{0}\" VersionId=\"{1}\" Priority=\"0\" DisplayName=\"{2}\">\n<appv:Packages>\n{3}</appv:Packages>\n</appv:AppConnectionGroup>\n",
+                            isolationGroup.GroupId,
+                            Guid.NewGuid(),
+                            SecurityElement.Escape(isolationGroup.Name),
+                            string.Concat(isolationGroup.AppVPackages.Select(p => string.Format(CultureInfo.InvariantCulture, "<appv:Package PackageId=\"{0}\" VersionId=\"{1}\" />\n", p.PackageGuid, p.VersionGuid)))));
+                    Run(string.Format(CultureInfo.InvariantCulture, "Add-AppvClientConnectionGroup -Path '{0}' | Enable-AppvClientConnectionGroup -Global", CodeGeneration.EscapeSingleQuotedStringContent(definition)));
+                }
+                finally
+                {
+                    File.Delete(definition);
+                }
+
+                isolationGroupsOnMachine = null;
             }
             finally
             {
-                File.Delete(definition);
+                Logger.LogExit(nameof(SyncIsolationGroup));
             }
-
-            isolationGroupsOnMachine = null;
         }
 
         private static HashSet<string> PackageKeys(IsolationGroup group)
         {
-            return new HashSet<string>(group.AppVPackages.Select(p => (Guid.Parse(p.PackageGuid) + ";" + Guid.Parse(p.VersionGuid))));
+            return new HashSet<string>(group.AppVPackages.Select(p => Guid.Parse(p.PackageGuid) + ";" + Guid.Parse(p.VersionGuid)));
         }
 
         private void RemoveFromMachine(IsolationGroup group)
