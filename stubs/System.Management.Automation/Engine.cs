@@ -88,7 +88,7 @@ namespace System.Management.Automation
 
         public Collection<PSObject> Invoke()
         {
-            return PowerShellProcess.Invoke(Runspace ?? RunspaceFactory.CreateRunspace(), Commands.Commands, new List<string>());
+            return PowerShellProcess.Invoke(Runspace, Commands.Commands, new List<string>());
         }
 
         public void Dispose()
