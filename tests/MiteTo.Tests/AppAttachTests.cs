@@ -31,6 +31,11 @@ namespace Obrotro.Service.Tests
             Assert.Equal(ResponseCode.Success, Send(User, RequestTask.MountApplication, image + ";" + PackageFolder).ResponseCode);
 
             AssertError(Send(User, RequestTask.MountApplication, Path.Combine(StateFolder, "missing.vhdx") + ";" + PackageFolder), "could not be mounted");
+            string notAnImage = Path.Combine(StateFolder, "notes.txt.vhdx");
+            File.WriteAllText(notAnImage, "not a disk image");
+            AssertError(Send(User, RequestTask.MountApplication, notAnImage + ";" + PackageFolder), "could not be mounted");
+            AssertError(Send(Broker, RequestTask.MountApplication, notAnImage + ";" + PackageFolder), "could not be mounted");
+            Assert.Equal(false, RunScript("Get-DiskImage -ImagePath '" + notAnImage + "'").Single().Properties["Attached"].Value);
             AssertError(Send(Broker, RequestTask.MountApplication, image), "start details");
         }
 

@@ -42,6 +42,8 @@ namespace Obrotro.Service.Tests
 
                 AssertError(Send(Broker, RequestTask.AddPackageWithUpdatedDynamicDeploymentFile, "not;start;details"), "start details");
                 AssertError(Send(User, RequestTask.AddPackageWithUpdatedDynamicDeploymentFile, Guid.NewGuid() + ";" + Guid.NewGuid() + ";Gone;" + Path.Combine(packages, "Gone.appv")), "does not exist");
+                Assert.Equal(ResponseCode.Success, Send(Broker, RequestTask.AddPackageWithUpdatedDynamicDeploymentFile, MakeAppVPackage(packages, "Viewer", Guid.NewGuid(), versionId, "Viewer")).ResponseCode);
+                Assert.Equal(new object[] { "Editor", "Viewer" }, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(RunScript("Get-AppvClientPackage"), p => p.Properties["Name"].Value)));
             }
             finally
             {

@@ -23,6 +23,7 @@ function Find-Package($Packages, $PackageId, $VersionId) {
 
 function Add-AppvClientPackage {
     param([Parameter(Mandatory)][string] $Path, [string] $DynamicDeploymentConfiguration)
+    $ErrorActionPreference = 'Stop'
     $file = (Resolve-Path -LiteralPath $Path).ProviderPath
     Add-Type -AssemblyName System.IO.Compression.FileSystem
     $archive = [IO.Compression.ZipFile]::OpenRead($file)
@@ -44,8 +45,8 @@ function Add-AppvClientPackage {
         PublishedToUsers = @()
     }
     $packages = @(Read-StubState 'AppvClient' 'Packages' | Where-Object { -not ($_.PackageId -eq $package.PackageId -and $_.VersionId -eq $package.VersionId) })
-    Write-StubState 'AppvClient' 'Packages' ($packages + $package)
     Set-CatalogConfiguration $package $DynamicDeploymentConfiguration
+    Write-StubState 'AppvClient' 'Packages' ($packages + $package)
     $package
 }
 
@@ -137,6 +138,7 @@ function Get-AppvClientConnectionGroup {
 
 function Add-AppvClientConnectionGroup {
     param([Parameter(Mandatory)][string] $Path)
+    $ErrorActionPreference = 'Stop'
     [xml] $definition = Get-Content -Raw -LiteralPath $Path
     $root = $definition.DocumentElement
     $group = [pscustomobject]@{

@@ -8,6 +8,7 @@ function Add-AppxPackage {
     if (-not [IO.File]::Exists($Path)) { Write-Error "Deployment failed: the system cannot find the path specified: $Path"; return }
     $folder = [IO.Path]::GetDirectoryName([IO.Path]::GetFullPath($Path))
     [xml] $manifest = Get-Content -Raw -LiteralPath $Path
+    if (-not $manifest) { return }
     $fullName = [IO.Path]::GetFileName($folder)
     $packages = @(Read-StubState 'Appx' 'Packages')
     $package = $packages | Where-Object PackageFullName -eq $fullName

@@ -23,7 +23,7 @@ function Mount-DiskImage {
     if ($mounts | Where-Object ImagePath -eq $image) { Write-Error "The disk image '$image' is already mounted."; return }
     $volume = Join-Path (Get-StubStateFolder 'Storage') ('Volumes/' + [guid]::NewGuid())
     Add-Type -AssemblyName System.IO.Compression.FileSystem
-    [IO.Compression.ZipFile]::ExtractToDirectory($image, $volume)
+    try { [IO.Compression.ZipFile]::ExtractToDirectory($image, $volume) } catch { Write-Error "The disk image '$image' could not be mounted: $($_.Exception.InnerException.Message)"; return }
     Write-StubState 'Storage' 'DiskImages' ($mounts + [pscustomobject]@{ ImagePath = $image; VolumePath = $volume + '/' })
     if ($PassThru) { Get-DiskImage -ImagePath $image }
 }
