@@ -138,6 +138,24 @@ namespace Obrotro.Service.Tests
         }
 
         [Fact]
+        public void ADiscoveryWhoseLastPackageFailsAfterTheOthersWereReportedEndsSuccess()
+        {
+            string share = MakeShare();
+            MakeAppVPackage(share, "Editor", Guid.NewGuid(), Guid.NewGuid(), "Edit");
+            File.WriteAllText(Path.Combine(share, "tool.exe"), "#!/bin/sh\n# A FlexApp package that fails: extracts nothing\nsleep 4\nexit 3\n");
+            Process.Start("chmod", "+x '" + Path.Combine(share, "tool.exe") + "'").WaitForExit();
+            Guid id = Guid.NewGuid();
+
+            Send(Broker, RequestTask.StartPackageDiscovery, StartMessage(id, UncRoot));
+            var reports = ReportUntilDone(id);
+
+            Assert.Equal("InProgress", (string)reports.First(r => r["Packages"].Any())["Status"]);
+            Assert.Equal(new[] { "Editor.appv" }, reports.SelectMany(r => r["Packages"]).Select(p => (string)p["Name"]));
+            Assert.Equal("Success", (string)reports.Last()["Status"]);
+            Assert.Contains("One ore more packages", (string)reports.Last()["Message"]);
+        }
+
+        [Fact]
         public void StartPackageDiscoveryRefusesBadMessagesAndFailsForAMissingRoot()
         {
             Guid id = Guid.NewGuid();

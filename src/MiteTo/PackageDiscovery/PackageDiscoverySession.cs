@@ -93,7 +93,7 @@ namespace Obrotro.Service.PackageDiscovery
             }
 
             packageDiscoveryRunspace.Dispose();
-            Status = (DiscoveredPackages.Any() || OversizeDiscoveredPackages.Any()) ? DiscoveryStatus.PendingCompletion : DiscoveryStatus.NothingFound;
+            Status = TotalDiscoveredPackageCount > 0 ? DiscoveryStatus.PendingCompletion : DiscoveryStatus.NothingFound;
         }
 
         private IEnumerable<DiscoveredPackage> Describe(FileInfo file)

@@ -189,7 +189,7 @@ namespace Obrotro.Service.PackageDiscovery
                     return;
                 });
 
-                Status = (DiscoveredPackages.Any() || OversizeDiscoveredPackages.Any()) ? VirtApp.Vda.Common.DiscoveryStatus.Finished: VirtApp.Vda.Common.DiscoveryStatus.NothingFound;
+                Status = TotalDiscoveredPackageCount > 0 ? VirtApp.Vda.Common.DiscoveryStatus.Finished: VirtApp.Vda.Common.DiscoveryStatus.NothingFound;
             }
             catch (Exception ex) // Needs to handle issues e.g. we were given an appv connection groups url.  
             {
