@@ -59,6 +59,9 @@ namespace Obrotro.Service.Tests
 
             Assert.Equal(new[] { "Plugin", "Word" }, GroupsOnClient(firstGroup));
             Assert.Empty(GroupsOnClient(secondGroup));
+            RunScript("Get-AppvClientConnectionGroup -GroupId " + firstGroup + " | Disable-AppvClientConnectionGroup -Global");
+            Assert.Equal(ResponseCode.Success, Send(User, RequestTask.InitialiseIsolationGroups, firstGroup.ToString()).ResponseCode);
+            Assert.Equal(new[] { "Plugin", "Word" }, GroupsOnClient(firstGroup));
             AssertError(Send(User, RequestTask.InitialiseIsolationGroups, Guid.NewGuid().ToString()), "Error occured");
         }
 

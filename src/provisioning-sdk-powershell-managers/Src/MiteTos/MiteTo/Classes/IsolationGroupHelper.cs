@@ -111,6 +111,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                 {
                     if (PackageKeys(onMachine).SetEquals(PackageKeys(isolationGroup)))
                     {
+                        Run(string.Format(CultureInfo.InvariantCulture, "Get-AppvClientConnectionGroup -GroupId '{0}' -All | Where-Object {{ -not $_.IsEnabledGlobally }} | Enable-AppvClientConnectionGroup -Global", onMachine.GroupId));
                         return;
                     }
 
