@@ -74,7 +74,7 @@ namespace Obrotro.Service.PackageDiscovery
                 while (Status >= DiscoveryStatus.InProgress && DiscoveredPackages.Any())
                 {
                     var discoveredPackage = DiscoveredPackages.Peek();
-                    if (MaxProgressResultSize <= discoveryProgressResult.CompressedDataSize +
+                    if (MaxProgressResultSize < discoveryProgressResult.CompressedDataSize +
                         discoveredPackage.CompressedDataSize)
                     {
                         break;

@@ -115,22 +115,38 @@ namespace Obrotro.Service.Tests
             Assert.Equal(new[] { AppAttachFolder }, ReportUntilDone(onlySome).SelectMany(r => r["Packages"]).Select(p => (string)p["Name"]));
         }
 
+        private static string IconsManifest(string[] appIds) =>
+            "<Package xmlns:appv=\"http://schemas.microsoft.com/appv/2010/manifest\"><Identity Version=\"1.0\" appv:PackageId=\"" + Guid.NewGuid() + "\" appv:VersionId=\"" + Guid.NewGuid() + "\" /><Applications>"
+            + string.Concat(appIds.Select(a => "<Application Id=\"" + a + "\"><appv:VisualElements><appv:Icon>Icons/" + a + ".ico</appv:Icon></appv:VisualElements></Application>")) + "</Applications></Package>";
+
         [Fact]
         public void OversizePackagesArriveSplitOverSeveralReports()
         {
             string share = MakeShare();
             var random = new Random(1);
             string[] appIds = { "One", "Two", "Three" };
-            string path = MakeAppVPackage(share, "Big", Guid.NewGuid(), Guid.NewGuid(), appIds).Split(';')[3];
-            File.Delete(path);
-            WriteZip(path, appIds.ToDictionary(a => "Icons/" + a + ".ico", a => { var icon = new byte[450000]; random.NextBytes(icon); return icon; }), "AppxManifest.xml",
-                "<Package xmlns:appv=\"http://schemas.microsoft.com/appv/2010/manifest\"><Identity Version=\"1.0\" appv:PackageId=\"" + Guid.NewGuid() + "\" appv:VersionId=\"" + Guid.NewGuid() + "\" /><Applications>"
-                + string.Concat(appIds.Select(a => "<Application Id=\"" + a + "\"><appv:VisualElements><appv:Icon>Icons/" + a + ".ico</appv:Icon></appv:VisualElements></Application>")) + "</Applications></Package>");
+            WriteZip(Path.Combine(share, "Big.appv"), appIds.ToDictionary(a => "Icons/" + a + ".ico", a => { var icon = new byte[450000]; random.NextBytes(icon); return icon; }), "AppxManifest.xml", IconsManifest(appIds));
+
+            // A package of exactly the largest size a report may hold is not split and is reported whole.
+            string exactManifest = IconsManifest(new[] { "One" });
+            int iconSize = 1000000 - Convert.ToBase64String(PackageDiscovery.DataCompressor.Zip(exactManifest)).Length;
+            var noise = new byte[iconSize];
+            random.NextBytes(noise);
+            byte[] exactIcon = noise.Take(iconSize * 3 / 4).ToArray();
+            exactIcon = noise.Take(2 * exactIcon.Length - PackageDiscovery.DataCompressor.Zip(exactIcon).Length - 10).ToArray();
+            while (Convert.ToBase64String(PackageDiscovery.DataCompressor.Zip(exactIcon)).Length < iconSize)
+            {
+                exactIcon = noise.Take(exactIcon.Length + 1).ToArray();
+            }
+
+            WriteZip(Path.Combine(share, "Exact.appv"), new Dictionary<string, byte[]> { ["Icons/One.ico"] = exactIcon }, "AppxManifest.xml", exactManifest);
             Guid id = Guid.NewGuid();
 
             Send(Broker, RequestTask.StartPackageDiscovery, StartMessage(id, UncRoot));
-            var parts = ReportUntilDone(id).SelectMany(r => r["Packages"]).ToList();
+            var reported = ReportUntilDone(id).SelectMany(r => r["Packages"]).ToList();
+            var parts = reported.Where(p => (string)p["Name"] == "Big.appv").ToList();
 
+            Assert.Equal(1000000, (int)reported.Single(p => (string)p["Name"] == "Exact.appv")["CompressedDataSize"]);
             Assert.Equal(new[] { 0, 1, 2 }, parts.Select(p => (int)p["OversizePart"]));
             Assert.Equal(new[] { true, true, false }, parts.Select(p => (bool)p["More"]));
             Assert.Equal(appIds.OrderBy(a => a), parts.SelectMany(p => ((JObject)p["CompressedIcons"]).Properties().Select(i => i.Name)).OrderBy(a => a));
