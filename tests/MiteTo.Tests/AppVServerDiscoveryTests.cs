@@ -111,6 +111,12 @@ namespace Obrotro.Service.Tests
             AssertError(Send(Broker, RequestTask.StartAppVServerDiscovery, StartMessage(prepared, "secret", managementUrl: "http://localhost:80")), "should not specify a port");
             AssertError(Send(Broker, RequestTask.StartAppVServerDiscovery, StartMessage(prepared, "secret", publishingUrl: "http://localhost")), "must specify a port");
 
+            var notEncrypted = JObject.Parse(StartMessage(prepared, "secret"));
+            notEncrypted["Credential"]["Password"] = Convert.ToBase64String(Encoding.UTF8.GetBytes("secret"));
+            var undecryptable = Send(Broker, RequestTask.StartAppVServerDiscovery, notEncrypted.ToString());
+            Assert.Equal(ResponseCode.Custom, undecryptable.ResponseCode);
+            Assert.Equal("Failed", (string)JObject.Parse(undecryptable.MessageBody)["Status"]);
+
             var wrongPassword = JObject.Parse(Send(Broker, RequestTask.StartAppVServerDiscovery, StartMessage(prepared, "wrong")).MessageBody);
             Assert.Equal("Failed", (string)wrongPassword["Status"]);
             Assert.Contains("No hostname could be resolved", (string)wrongPassword["Message"]);

@@ -84,9 +84,9 @@ namespace Obrotro.Service.PackageDiscovery
         public override StartDiscoveryResult StartDiscovery()
         {
             startDiscoveryResult = new StartDiscoveryResult(this);
-            InitializeDiscoverySession();
             try
             {
+                InitializeDiscoverySession();
                 TestConnection();
                 TestRemotePowerShellConnection();
                 ValidateServerConfiguration();
@@ -96,6 +96,7 @@ namespace Obrotro.Service.PackageDiscovery
             catch (Exception ex)
             {
                 Logger.LogError(ex);
+                appVServerDiscoveryRunspace?.Dispose();
                 Status = VirtApp.Vda.Common.DiscoveryStatus.Failed;
                 Message = ex.Message;
             }
@@ -195,6 +196,10 @@ namespace Obrotro.Service.PackageDiscovery
             {
                 Status = VirtApp.Vda.Common.DiscoveryStatus.Failed;
                 Message = ex.Message;
+            }
+            finally
+            {
+                appVServerDiscoveryRunspace.Dispose();
             }
         }
     }
