@@ -77,7 +77,7 @@ namespace Obrotro.Service.Tests
             MakeServer();
             var prepared = Prepare(Guid.NewGuid());
 
-            var started = JObject.Parse(Send(Broker, RequestTask.StartAppVServerDiscovery, StartMessage(prepared, "secret")).MessageBody);
+            var started = JObject.Parse(Send(Broker, RequestTask.StartAppVServerDiscovery, StartMessage(prepared, "secret", publishingUrl: "http://localhost:8080/")).MessageBody);
             var reports = new[] { JObject.Parse(Send(Broker, RequestTask.ReportDiscoveryProgress, new JObject { ["CommandName"] = "DiscoveryReport", ["DiscoveryId"] = prepared["DiscoveryId"] }.ToString()).MessageBody) }.ToList();
             for (int i = 0; i < 60 && (string)reports.Last()["Status"] != "Success"; i++)
             {
@@ -109,6 +109,7 @@ namespace Obrotro.Service.Tests
 
             AssertError(Send(Broker, RequestTask.StartAppVServerDiscovery, StartMessage(notPrepared, "secret")), "not running a discovery");
             AssertError(Send(Broker, RequestTask.StartAppVServerDiscovery, StartMessage(prepared, "secret", managementUrl: "http://localhost:80")), "should not specify a port");
+            AssertError(Send(Broker, RequestTask.StartAppVServerDiscovery, StartMessage(prepared, "secret", managementUrl: "http://localhost:80/")), "should not specify a port");
             AssertError(Send(Broker, RequestTask.StartAppVServerDiscovery, StartMessage(prepared, "secret", publishingUrl: "http://localhost")), "must specify a port");
 
             var notEncrypted = JObject.Parse(StartMessage(prepared, "secret"));

@@ -38,7 +38,7 @@ namespace Obrotro.Service.PackageDiscovery
                     "The ManagementServerUrl must specify either an http or https scheme");
             }
 
-            if (ManagementServerUrl.EndsWith(":" + managementServerUri.Port,
+            if (ManagementServerUrl.Split('/')[2].EndsWith(":" + managementServerUri.Port,
                 true, CultureInfo.InvariantCulture))
             {
                 throw new InvalidOperationException("The ManagementServerUrl should not specify a port number");
@@ -52,7 +52,7 @@ namespace Obrotro.Service.PackageDiscovery
                     "The PublishingServerUrl must specify either an http or https scheme");
             }
 
-            if (!PublishingServerUrl.EndsWith(":" + publishingServerUri.Port,
+            if (!PublishingServerUrl.Split('/')[2].EndsWith(":" + publishingServerUri.Port,
                 true, CultureInfo.InvariantCulture))
             {
                 throw new InvalidOperationException("The PublishingServerUrl must specify a port number");
