@@ -174,7 +174,13 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
         private List<IsolationGroup> ReadGroups(string script, IsolationGroupContents contents)
         {
             var groups = new List<IsolationGroup>();
-            foreach (PSObject result in runScript(script, out _))
+            var results = runScript(script, out List<string> encountered);
+            if (encountered.Any())
+            {
+                throw new InvalidOperationException(encountered.First());
+            }
+
+            foreach (PSObject result in results)
             {
                 var group = new IsolationGroup { GroupId = (string)result.Properties["GroupId"].Value, Name = (string)result.Properties["Name"].Value, Contents = contents };
                 foreach (string package in (ArrayList)((PSObject)result.Properties["Packages"].Value).BaseObject)
