@@ -648,6 +648,7 @@ namespace Obrotro.Service
         /// </summary>
         private void CreateBrokerAgentRunspace()
         {
+            brokerAgentRunspace?.Dispose();
             InitialSessionState initialSessionState = InitialSessionState.CreateDefault();
 
             initialSessionState.AuthorizationManager = new AuthorizationManager("MiteTo");
@@ -660,6 +661,7 @@ namespace Obrotro.Service
         /// </summary>
         private void CreateUserRunspace()
         {
+            userRunspace?.Dispose();
             InitialSessionState initialSessionState = InitialSessionState.CreateDefault();
 
             initialSessionState.AuthorizationManager = new AuthorizationManager("MiteTo");

@@ -59,6 +59,7 @@ namespace Obrotro.Service.PackageDiscovery
             catch (Exception ex)
             {
                 Logger.LogError(ex);
+                packageDiscoveryRunspace?.Dispose();
                 Status = DiscoveryStatus.Failed;
                 Message = ex.Message;
             }

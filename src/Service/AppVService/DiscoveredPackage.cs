@@ -212,6 +212,8 @@ namespace Obrotro.Service.PackageDiscovery
                     AddCompressedIcon(appId);
                 }
             }
+
+            Directory.Delete(ExtractedPackageRoot, true);
         }
 
         private void ExtractPackage(FileInfo discoveredPackageFileInfo)
@@ -238,6 +240,10 @@ namespace Obrotro.Service.PackageDiscovery
             catch (Exception ex)
             {
                 Logger.LogError(ex);
+            }
+            finally
+            {
+                procAppVolMgr.Dispose();
             }
             this.PackageManifest = new FlexAppPackageManifest(ExtractedPackageRoot);
         }

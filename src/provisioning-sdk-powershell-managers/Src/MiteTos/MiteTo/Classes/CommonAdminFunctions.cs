@@ -250,7 +250,7 @@ Param(
             runScriptParameters.Add(new CommandParameter("packageId", discoveredDualAdminPackage.PackageGuid.ToString()));
             runScriptParameters.Add(new CommandParameter("versionId", discoveredDualAdminPackage.VersionGuid.ToString()));
 
-            var psObject = RunScript(ref _mRunspace, psObjects, out var encountered, runScriptParameters).Single();
+            var psObject = RunScript(ref _mRunspace, psObjects, out var encountered, runScriptParameters).SingleOrDefault();
 
             if (encountered.Any())
             {
@@ -1066,22 +1066,25 @@ New-PSSession -ComputerName $computerName", credential == null ? string.Empty : 
                 }
 
                 const string publishAtLogonRegistryKeyName = @"Software\Microsoft\Windows\CurrentVersion\Run";
-                var localMachineKey = Registry.LocalMachine.OpenSubKey(publishAtLogonRegistryKeyName, true);
-                var publishAtLogonKeyValue = "Obrotro Publish Packaged Applications At Logon";
-
-                if (isEnabled)
+                using (var localMachineKey = Registry.LocalMachine.OpenSubKey(publishAtLogonRegistryKeyName, true))
                 {
-                    string launcherPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "galretiaAppVLauncher.exe");
-                    Registry.SetValue(localMachineKey.Name, publishAtLogonKeyValue, $"\"{launcherPath}\" -PublishAtLogon", RegistryValueKind.String);
+                    var publishAtLogonKeyValue = "Obrotro Publish Packaged Applications At Logon";
 
-                    const string publishedAppsRegistryKeyName = @"Software\Obrotro\PackagedApplicationPublishing\PublishAtLogon";
-                    var publishedAppsKey = Registry.LocalMachine.OpenSubKey(publishedAppsRegistryKeyName, true);
+                    if (isEnabled)
+                    {
+                        string launcherPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "galretiaAppVLauncher.exe");
+                        Registry.SetValue(localMachineKey.Name, publishAtLogonKeyValue, $"\"{launcherPath}\" -PublishAtLogon", RegistryValueKind.String);
 
-                    Registry.SetValue(publishedAppsKey.Name, messageBodyParameters[1], messageBodyParameters[2].Split(new[] { "\r\n" }, StringSplitOptions.None), RegistryValueKind.MultiString);
-                }
-                else
-                {
-                    localMachineKey.DeleteValue(publishAtLogonKeyValue, false);
+                        const string publishedAppsRegistryKeyName = @"Software\Obrotro\PackagedApplicationPublishing\PublishAtLogon";
+                        using (var publishedAppsKey = Registry.LocalMachine.OpenSubKey(publishedAppsRegistryKeyName, true))
+                        {
+                            Registry.SetValue(publishedAppsKey.Name, messageBodyParameters[1], messageBodyParameters[2].Split(new[] { "\r\n" }, StringSplitOptions.None), RegistryValueKind.MultiString);
+                        }
+                    }
+                    else
+                    {
+                        localMachineKey.DeleteValue(publishAtLogonKeyValue, false);
+                    }
                 }
             }
             finally
