@@ -132,6 +132,7 @@ namespace Obrotro.Service.Tests
             int iconSize = 1000000 - Convert.ToBase64String(PackageDiscovery.DataCompressor.Zip(exactManifest)).Length;
             var noise = new byte[iconSize];
             random.NextBytes(noise);
+            // Random bytes do not compress: start just below the target by GZip's overhead, then grow a byte at a time.
             byte[] exactIcon = noise.Take(iconSize * 3 / 4).ToArray();
             exactIcon = noise.Take(2 * exactIcon.Length - PackageDiscovery.DataCompressor.Zip(exactIcon).Length - 10).ToArray();
             while (Convert.ToBase64String(PackageDiscovery.DataCompressor.Zip(exactIcon)).Length < iconSize)
