@@ -18,14 +18,14 @@ namespace Obrotro.Service.PackageDiscovery
             DiscoveredPackageInfo = discoveredPackageFileInfo;
             PackageManifest = new AppxPackageManifest(discoveredPackageFileInfo.FullName);
             AddCompressedIcon("Logo");
-            var applications = ((AppxPackageManifest) PackageManifest).GetApplications();
+            var applications = PackageManifest.GetApplications();
             if (applications == null)
             {
                 Logger.LogMessage("The Package does not contain any applications.", ".ctor");
                 return;
             }
 
-            AppIdList = applications.Keys.Select(o => o.ToString()).ToList();
+            AppIdList = applications.Keys.ToList();
         }
 
         public override DiscoveredPackage SplitOversizePackage(int maxDataSize)
@@ -71,7 +71,7 @@ namespace Obrotro.Service.PackageDiscovery
 
         public override byte[] GetIcon(string appId)
         {
-            return ((AppxPackageManifest) PackageManifest).GetIcon(appId);
+            return PackageManifest.GetIcon(appId);
         }
     }
 }

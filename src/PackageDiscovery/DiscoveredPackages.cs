@@ -18,7 +18,7 @@ namespace Obrotro.Service.PackageDiscovery
             this.DiscoveredPackageInfo = discoveredPackageManifestFileInfo;
             this.PackageManifest = new AppxPackageManifest(discoveredPackageManifestFileInfo.DirectoryName);
             AddCompressedIcon("Logo");
-            Dictionary<string, string> applications = ((AppxPackageManifest)this.PackageManifest).GetApplications();
+            Dictionary<string, string> applications = this.PackageManifest.GetApplications();
 
             if (applications == null)
             {
@@ -26,7 +26,7 @@ namespace Obrotro.Service.PackageDiscovery
             }
             else
             {
-                this.AppIdList = applications.Keys.Select(o=>o.ToString()).ToList();
+                this.AppIdList = applications.Keys.ToList();
             }
         }
 
@@ -181,7 +181,7 @@ namespace Obrotro.Service.PackageDiscovery
 
         public override byte[] GetIcon(string appId)
         {
-            return ((AppVPackageManifest)this.PackageManifest).GetIcon(appId);
+            return this.PackageManifest.GetIcon(appId);
         }
     }
 
@@ -198,7 +198,7 @@ namespace Obrotro.Service.PackageDiscovery
             this.DiscoveredPackageInfo = discoveredPackageFileInfo;
             ExtractPackage(discoveredPackageFileInfo);
             AddCompressedIcon("Logo");
-            Dictionary<string, string> applications = ((FlexAppPackageManifest)this.PackageManifest).GetApplications();
+            Dictionary<string, string> applications = this.PackageManifest.GetApplications();
 
             if (applications == null)
             {
@@ -206,7 +206,7 @@ namespace Obrotro.Service.PackageDiscovery
             }
             else
             {
-                this.AppIdList = applications.Keys.Select(o=>o.ToString()).ToList();
+                this.AppIdList = applications.Keys.ToList();
                 foreach(string appId in this.AppIdList)
                 {
                     AddCompressedIcon(appId);
@@ -313,7 +313,7 @@ namespace Obrotro.Service.PackageDiscovery
         /// <returns></returns>
         public override byte[] GetIcon(string appId)
         {
-            return ((FlexAppPackageManifest)this.PackageManifest).GetIcon(appId);
+            return this.PackageManifest.GetIcon(appId);
 
         }
     }

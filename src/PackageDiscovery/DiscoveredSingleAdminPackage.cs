@@ -25,14 +25,14 @@ namespace Obrotro.Service.PackageDiscovery
             PackageGuid = Guid.Parse(identity["PackageId"]);
             VersionGuid = Guid.Parse(identity["VersionId"]);
             Version = identity["Version"];
-            var applications = ((AppVPackageManifest) PackageManifest).GetApplications();
+            var applications = PackageManifest.GetApplications();
             if (applications == null)
             {
                 Logger.LogMessage("The Package does not contain any applications.", ".ctor");
                 return;
             }
 
-            AppIdList = applications.Keys.Select(o => o.ToString()).ToList();
+            AppIdList = applications.Keys.ToList();
         }
 
         public string Description { get; }
@@ -85,7 +85,7 @@ namespace Obrotro.Service.PackageDiscovery
 
         public override byte[] GetIcon(string appId)
         {
-            return ((AppVPackageManifest) PackageManifest).GetIcon(appId);
+            return PackageManifest.GetIcon(appId);
         }
     }
 }
