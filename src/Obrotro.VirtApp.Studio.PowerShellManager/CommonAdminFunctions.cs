@@ -77,8 +77,8 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                     }
                 }
 
-                string AppVServerNameGuid = Guid.NewGuid().ToString();
-                Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "The Publishing Server Name Guid is {0}", AppVServerNameGuid), nameof(AddPublishingServer));
+                string appVServerNameGuid = Guid.NewGuid().ToString();
+                Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "The Publishing Server Name Guid is {0}", appVServerNameGuid), nameof(AddPublishingServer));
 
                 var publishingServerScript = new StringBuilder();
                 publishingServerScript.Append("Add-AppVPublishingServer");
@@ -86,7 +86,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                 publishingServerScript.Append(EscapeSingleQuoted(url));
                 publishingServerScript.Append('\'');
                 publishingServerScript.Append(" -Name ");
-                publishingServerScript.Append(AppVServerNameGuid);
+                publishingServerScript.Append(appVServerNameGuid);
 
                 Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Publishing Server configuration script is {0} {1}", publishingServerScript.ToString(), settings?.Length), nameof(AddPublishingServer));
 
@@ -164,7 +164,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
 
         internal Collection<PSObject> InitializeAppVServerDiscovery(string managementServerPowerShellHost, PSCredential credential)
         {
-            var psObjects = string.Concat(
+            var script = string.Concat(
                 @"Param(
 [string]$computerName = $(throw "" - computerName is required.""),
 [PSCredential]$credential
@@ -183,19 +183,19 @@ Invoke-Command -ComputerName $computerName", credential == null ? string.Empty :
                 runScriptParameters.Add(new CommandParameter("credential", credential));
             }
 
-            var psObjectsCollection = RunScript(ref _mRunspace, psObjects, out var encountered, runScriptParameters);
+            var psObjects = RunScript(ref _mRunspace, script, out var encountered, runScriptParameters);
 
             if (encountered.Any())
             {
                 throw new InvalidAppVManagementServerException(encountered.First());
             }
 
-            return psObjectsCollection;
+            return psObjects;
         }
 
         internal void DiscoverAppVServerPackageDetails(DiscoveredDualAdminPackage discoveredDualAdminPackage, string managementServerPowerShellHost, PSCredential credential)
         {
-            var psObjects = string.Concat(
+            var script = string.Concat(
                 @"Param(
     [string]$computerName = $(throw "" - computerName is required.""),
     [PSCredential]$credential,
@@ -250,7 +250,7 @@ Param(
             runScriptParameters.Add(new CommandParameter("packageId", discoveredDualAdminPackage.PackageGuid.ToString()));
             runScriptParameters.Add(new CommandParameter("versionId", discoveredDualAdminPackage.VersionGuid.ToString()));
 
-            var psObject = RunScript(ref _mRunspace, psObjects, out var encountered, runScriptParameters).SingleOrDefault();
+            var psObject = RunScript(ref _mRunspace, script, out var encountered, runScriptParameters).SingleOrDefault();
 
             if (encountered.Any())
             {
@@ -271,7 +271,7 @@ Param(
         internal void ValidateAppVServerConfigurations(string managementServerPowerShellHost, string publishingServerPowerShellHost, PSCredential credential)
         {
             var managementRegistryLocation = @"HKLM:\SOFTWARE\Microsoft\AppV\Server\ManagementService";
-            var psObjects = string.Concat(
+            var script = string.Concat(
                 @"Param(
     [string]$computerName = $(throw "" - computerName is required.""),
     [PSCredential]$credential,
@@ -291,7 +291,7 @@ Invoke-Command -ComputerName $computerName", credential == null ? string.Empty :
             }
             runScriptParameters.Add(new CommandParameter("registryLocation", managementRegistryLocation));
 
-            RunScript(ref _mRunspace, psObjects, out var encountered, runScriptParameters);
+            RunScript(ref _mRunspace, script, out var encountered, runScriptParameters);
 
             if (encountered.Any())
             {
@@ -308,7 +308,7 @@ Invoke-Command -ComputerName $computerName", credential == null ? string.Empty :
             }
             runScriptParameters.Add(new CommandParameter("registryLocation", publishingRegistryLocation));
 
-            RunScript(ref _mRunspace, psObjects, out encountered, runScriptParameters);
+            RunScript(ref _mRunspace, script, out encountered, runScriptParameters);
 
             if (encountered.Any() && !encountered.Any(e => e.Contains("WinRM cannot process the request")))
             {
@@ -362,7 +362,7 @@ Invoke-Command -ComputerName $computerName", credential == null ? string.Empty :
 
         private bool CanConnectRemotePowerShellSession(string hostName, PSCredential credential)
         {
-            var psObjects = string.Concat(
+            var script = string.Concat(
                 @"param(
     [String]$computerName = $(throw "" - computerName is required.""),
     [PSCredential]$credential
@@ -377,7 +377,7 @@ New-PSSession -ComputerName $computerName", credential == null ? string.Empty : 
                 commandParameters.Add("credential", credential);
             }
 
-            RunScript(ref _mRunspace, psObjects, out var encountered, commandParameters);
+            RunScript(ref _mRunspace, script, out var encountered, commandParameters);
 
             if (encountered.Any())
             {

@@ -66,11 +66,11 @@ namespace Obrotro.Service.PackageDiscovery
             commonAdminFunctions = new CommonAdminFunctions(ref appVServerDiscoveryRunspace);
             if (Credential != null)
             {
-                byte[] valueEncryptedstaticBytes = Convert.FromBase64String(Credential.Password);
-                byte[] valueBytes = RSAEncryptionAlgorithm.Decrypt(valueEncryptedstaticBytes, true);
+                byte[] encryptedPasswordBytes = Convert.FromBase64String(Credential.Password);
+                byte[] passwordBytes = RSAEncryptionAlgorithm.Decrypt(encryptedPasswordBytes, true);
                 // convert to securestring
                 SecureString pwdSecureString = new SecureString();
-                foreach (char c in Encoding.UTF8.GetChars(valueBytes))
+                foreach (char c in Encoding.UTF8.GetChars(passwordBytes))
                 {
                     pwdSecureString.AppendChar(c);
                 }

@@ -47,9 +47,9 @@ namespace Obrotro.Service.PackageDiscovery
         internal const string PSProperty_VersionGuid = "VersionGuid";
         internal const string PSProperty_Version = "Version";
         internal const string PSProperty_Applications = "Applications";
-        internal const string PSProperty_Entitlaments = "Entitlements";
+        internal const string PSProperty_Entitlements = "Entitlements";
         internal const string PSProperty_Application_AppId = "AppId";
-        internal const string PSProperty_Entitlament_GroupName = "GroupName";
+        internal const string PSProperty_Entitlement_GroupName = "GroupName";
 
         #endregion
 

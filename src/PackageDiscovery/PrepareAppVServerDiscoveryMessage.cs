@@ -10,9 +10,9 @@ namespace Obrotro.Service.PackageDiscovery
         {
         }
 
-        public static PrepareAppVServerDiscoveryMessage Create(string commandMessge)
+        public static PrepareAppVServerDiscoveryMessage Create(string commandMessage)
         {
-            var createSessionMessage = JsonConvert.DeserializeObject<PrepareAppVServerDiscoveryMessage>(commandMessge);
+            var createSessionMessage = JsonConvert.DeserializeObject<PrepareAppVServerDiscoveryMessage>(commandMessage);
             createSessionMessage.ValidateParameters();
             return createSessionMessage;
         }

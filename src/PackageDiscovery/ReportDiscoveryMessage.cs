@@ -10,11 +10,11 @@ namespace Obrotro.Service.PackageDiscovery
         {
         }
 
-        public static ReportDiscoveryMessage Create(string commandMessge)
+        public static ReportDiscoveryMessage Create(string commandMessage)
         {
-            var startDiscoveryMessage = JsonConvert.DeserializeObject<ReportDiscoveryMessage>(commandMessge);
-            startDiscoveryMessage.ValidateParameters();
-            return startDiscoveryMessage;
+            var reportDiscoveryMessage = JsonConvert.DeserializeObject<ReportDiscoveryMessage>(commandMessage);
+            reportDiscoveryMessage.ValidateParameters();
+            return reportDiscoveryMessage;
         }
 
         protected override void ValidateParameters()

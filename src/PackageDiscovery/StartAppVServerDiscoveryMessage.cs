@@ -15,9 +15,9 @@ namespace Obrotro.Service.PackageDiscovery
         {
         }
 
-        public static StartAppVServerDiscoveryMessage Create(string commandMessge)
+        public static StartAppVServerDiscoveryMessage Create(string commandMessage)
         {
-            var startDiscoveryMessage = JsonConvert.DeserializeObject<StartAppVServerDiscoveryMessage>(commandMessge);
+            var startDiscoveryMessage = JsonConvert.DeserializeObject<StartAppVServerDiscoveryMessage>(commandMessage);
             startDiscoveryMessage.ValidateParameters();
             return startDiscoveryMessage;
         }

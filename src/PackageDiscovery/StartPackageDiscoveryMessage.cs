@@ -19,9 +19,9 @@ namespace Obrotro.Service.PackageDiscovery
         {
         }
 
-        public static StartPackageDiscoveryMessage Create(string commandMessge)
+        public static StartPackageDiscoveryMessage Create(string commandMessage)
         {
-            var startDiscoveryMessage = JsonConvert.DeserializeObject<StartPackageDiscoveryMessage>(commandMessge);
+            var startDiscoveryMessage = JsonConvert.DeserializeObject<StartPackageDiscoveryMessage>(commandMessage);
             startDiscoveryMessage.ValidateParameters();
             return startDiscoveryMessage;
         }
